@@ -314,7 +314,7 @@ public sealed class LauncherUpdater
 
     private static string? ResolveManifestPublicKeyPem(UpdaterRunOptions options)
     {
-        return null;
+        return options.ManifestRsaPublicKeyPem;
     }
 
     private static IReadOnlyDictionary<string, PatchFilePolicy> CreatePolicyMap(PatchManifest manifest)
