@@ -4,10 +4,7 @@ namespace PelteTec.PatchCore;
 /// A file the patch must replace or delete is held open by another process.
 /// </summary>
 public sealed class PatchFileInUseException(string path, Exception innerException)
-    : IOException($"File is in use: '{path}'.", innerException)
-{
-    public string Path { get; } = path;
-}
+    : IOException($"File is in use: '{path}'.", innerException);
 
 /// <summary>
 /// The server no longer serves the release being patched; the caller plans again.

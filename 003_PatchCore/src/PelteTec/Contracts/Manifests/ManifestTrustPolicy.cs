@@ -5,7 +5,7 @@ public static class ManifestTrustPolicy
     /// <summary>
     /// The same value as the default LauncherSettings.ApiBaseUrl.
     /// </summary>
-    public const string DefaultApiBaseUrl = "https://patcher.fentatec.com/api/v1";
+    private const string DefaultApiBaseUrl = "https://patcher.fentatec.com/api/v1";
 
     /// <summary>
     /// The release API, or an http(s) server on this machine's loopback address.
