@@ -4,7 +4,7 @@ namespace PelteTec.Contracts.Manifests;
 
 public static class ManifestSignatureVerifierCore
 {
-    public const string RsaSha256Algorithm = "RSA-SHA256";
+    private const string RsaSha256Algorithm = "RSA-SHA256";
     public const string DevAlgorithm = "dev";
 
     /// <summary>
