@@ -1,7 +1,8 @@
 // Stand-in for the patch API server, which can't be had here. It serves releases from a folder:
 // <releases>/<channel>/<version>/ holds one release's files, and an optional policies.json there
 // maps manifest paths to a PatchFilePolicy name. It holds no release signing key: the latest
-// pointer carries a "dev" signature, which only a verifier built with allowDevSignature accepts.
+// pointer carries a "dev" signature (its value is the base64 SHA-256 of the served manifest text),
+// which only a verifier built with allowDevSignature, or the updater without a public key, accepts.
 // Start: dotnet run --project stubs/PatchServer -- --releases <folder> --urls http://127.0.0.1:5080
 // Options: --urlLifetime <hh:mm:ss> (signed URL lifetime, 5 minutes by default).
 using System.Security.Cryptography;
@@ -38,17 +39,17 @@ namespace PelteTec.Stubs.PatchServer
                     return Results.NotFound();
                 }
 
-                var manifestText = ManifestText(releasesRoot, channel, version);
+                var manifestBytes = Encoding.UTF8.GetBytes(ManifestText(releasesRoot, channel, version));
                 return Results.Json(new LatestManifestPointer
                 {
                     LatestVersion = version,
                     ManifestKey = $"{ManifestKeyPrefix}{channel}/{version}",
-                    ManifestSha256 = ManifestSignatureVerifierCore.ComputeSha256(Encoding.UTF8.GetBytes(manifestText)),
+                    ManifestSha256 = ManifestSignatureVerifierCore.ComputeSha256(manifestBytes),
                     ManifestSignature = new ManifestSignature
                     {
                         Algorithm = ManifestSignatureVerifierCore.DevAlgorithm,
                         KeyId = "manifest-main",
-                        SignatureBase64 = string.Empty
+                        SignatureBase64 = Convert.ToBase64String(SHA256.HashData(manifestBytes))
                     }
                 });
             });
