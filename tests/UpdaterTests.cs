@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Text;
 using PelteTec.Contracts.Manifests;
 using PelteTec.Updater;
@@ -11,11 +12,15 @@ public class UpdaterTests
     // Stands in for the launcher: records the arguments it was restarted with.
     private const string NewLauncher = "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/restarted.txt\"\n";
 
+    // Signs the staged manifests; RunAsync callers hand its public key in.
+    private static readonly RSA ReleaseKey = RSA.Create(2048);
+
     /// <summary>
-    /// A staged update as SelfUpdateService leaves it, and the arguments it passes to the updater.
+    /// A staged update as SelfUpdateService leaves it, and the updater's options for it.
     /// </summary>
-    private static (string Source, string Target, string[] Args) Stage(
-        PatchManifestFileEntry[] files, Dictionary<string, string> staged, string channel = "launcher-stable", int? pid = null)
+    private static (string Source, string Target, UpdaterRunOptions Options) Stage(
+        PatchManifestFileEntry[] files, Dictionary<string, string> staged, string channel = "launcher-stable", int? pid = null,
+        IProgress<UpdaterProgressUpdate>? progress = null)
     {
         var source = NewDirectory();
         var target = NewDirectory();
@@ -26,37 +31,42 @@ public class UpdaterTests
 
         var manifestRaw = ManifestJsonSerializer.SerializeManifest(new PatchManifest { Channel = channel, Version = "1.2.0", Files = files });
         File.WriteAllText(Path.Combine(source, "manifest.json"), manifestRaw);
-        string[] args =
-        [
-            "--source", source, "--target", target, "--pid", (pid ?? int.MaxValue).ToString(),
-            "--restart", Path.Combine(target, "FentaTecLauncher.exe"),
-            "--args64", Convert.ToBase64String(Encoding.UTF8.GetBytes("--config\nmy settings.json")),
-            "--manifest", Path.Combine(source, "manifest.json"),
-            "--manifest-sha256", ManifestSignatureVerifierCore.ComputeSha256(Encoding.UTF8.GetBytes(manifestRaw)),
-            "--manifest-signature-algorithm", "RSA-SHA256", "--manifest-signature-key-id", "manifest-main",
-            "--manifest-signature-base64", "c2lnbmF0dXJl", "--channel", "launcher-stable"
-        ];
-        return (source, target, args);
+        var manifestBytes = Encoding.UTF8.GetBytes(manifestRaw);
+        return (source, target, new UpdaterRunOptions
+        {
+            SourceRoot = source,
+            TargetRoot = target,
+            ProcessId = pid ?? int.MaxValue,
+            RestartPath = Path.Combine(target, "FentaTecLauncher.exe"),
+            RestartArguments = "\"--config\" \"my settings.json\"",
+            ManifestPath = Path.Combine(source, "manifest.json"),
+            ManifestSha256 = ManifestSignatureVerifierCore.ComputeSha256(manifestBytes),
+            ManifestSignatureAlgorithm = "RSA-SHA256",
+            ManifestSignatureKeyId = "manifest-main",
+            ManifestSignatureBase64 = Convert.ToBase64String(ReleaseKey.SignData(manifestBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
+            ManifestRsaPublicKeyPem = ReleaseKey.ExportSubjectPublicKeyInfoPem(),
+            Progress = progress
+        });
     }
 
     [Fact]
     public async Task Updater_applies_the_staged_launcher_and_restarts_it()
     {
         using var launcher = Process.Start("sleep", "1");
-        var (source, target, args) = Stage(
+        var steps = new List<UpdaterProgressUpdate>();
+        var (source, target, options) = Stage(
             [Entry("FentaTecLauncher.exe", NewLauncher), Entry("lib/updater.dll", "new dll"), Entry("readme.txt", "same", PatchFilePolicy.Optional),
              Entry("user.cfg", "default", PatchFilePolicy.PreserveUserEdited), Entry("old.dll", "", PatchFilePolicy.Delete)],
             new() { ["FentaTecLauncher.exe"] = NewLauncher, ["lib/updater.dll"] = "new dll", ["user.cfg"] = "default" },
-            pid: launcher.Id);
+            pid: launcher.Id, progress: new SyncProgress<UpdaterProgressUpdate>(steps.Add));
         File.SetUnixFileMode(Path.Combine(source, "FentaTecLauncher.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Write(target, "FentaTecLauncher.exe", "old launcher");
         Write(target, "lib/updater.dll", "old dll");
         Write(target, "readme.txt", "same");
         Write(target, "user.cfg", "edited");
         Write(target, "old.dll", "old");
-        var steps = new List<UpdaterProgressUpdate>();
 
-        Assert.Equal(LauncherUpdater.Success, await LauncherUpdater.RunFromArgsAsync(args, new SyncProgress<UpdaterProgressUpdate>(steps.Add)));
+        Assert.Equal(LauncherUpdater.Success, await new LauncherUpdater().RunAsync(options));
 
         Assert.True(launcher.HasExited);
         Assert.Equal(NewLauncher, Read(target, "FentaTecLauncher.exe"));
@@ -83,13 +93,13 @@ public class UpdaterTests
     [Fact]
     public async Task Updater_restores_the_target_when_a_staged_file_is_wrong()
     {
-        var (_, target, args) = Stage(
+        var (_, target, options) = Stage(
             [Entry("a.dll", "new a"), Entry("b.dll", "new b")],
             new() { ["a.dll"] = "new a", ["b.dll"] = "tampered" });
         Write(target, "a.dll", "old a");
         Write(target, "b.dll", "old b");
 
-        Assert.Equal(LauncherUpdater.ApplyFailed, await LauncherUpdater.RunFromArgsAsync(args));
+        Assert.Equal(LauncherUpdater.ApplyFailed, await new LauncherUpdater().RunAsync(options));
 
         Assert.Equal(("old a", "old b"), (Read(target, "a.dll"), Read(target, "b.dll")));
     }
@@ -97,38 +107,51 @@ public class UpdaterTests
     [Fact]
     public async Task Updater_refuses_another_channel_or_a_bad_signature()
     {
-        var (_, target, args) = Stage([Entry("a.dll", "new a")], new() { ["a.dll"] = "new a" }, channel: "launcher-beta");
+        var (_, target, options) = Stage([Entry("a.dll", "new a")], new() { ["a.dll"] = "new a" }, channel: "launcher-beta");
         Write(target, "a.dll", "old a");
-        Assert.Equal(LauncherUpdater.ApplyFailed, await LauncherUpdater.RunFromArgsAsync(args));
+        Assert.Equal(LauncherUpdater.ApplyFailed, await new LauncherUpdater().RunAsync(options));
 
-        // A caller that sets a public key gets the signature checked, not only the hash.
-        (var source, target, args) = Stage([Entry("a.dll", "new a")], new() { ["a.dll"] = "new a" });
+        // A RunAsync caller's own public key is checked the same way.
+        (var source, target, options) = Stage([Entry("a.dll", "new a")], new() { ["a.dll"] = "new a" });
         Write(target, "a.dll", "old a");
-        using var rsa = System.Security.Cryptography.RSA.Create(2048);
-        var options = new UpdaterRunOptions
+        using var rsa = RSA.Create(2048);
+        var badSignature = new UpdaterRunOptions
         {
             SourceRoot = source,
             TargetRoot = target,
             ProcessId = int.MaxValue,
-            ManifestPath = Path.Combine(source, "manifest.json"),
-            ManifestSha256 = args[Array.IndexOf(args, "--manifest-sha256") + 1],
+            ManifestPath = options.ManifestPath,
+            ManifestSha256 = options.ManifestSha256,
             ManifestSignatureAlgorithm = "RSA-SHA256",
             ManifestSignatureKeyId = "manifest-main",
             ManifestSignatureBase64 = "c2lnbmF0dXJl",
             ManifestRsaPublicKeyPem = rsa.ExportSubjectPublicKeyInfoPem()
         };
-        Assert.Equal(LauncherUpdater.ApplyFailed, await new LauncherUpdater().RunAsync(options));
+        Assert.Equal(LauncherUpdater.ApplyFailed, await new LauncherUpdater().RunAsync(badSignature));
         Assert.Equal("old a", Read(target, "a.dll"));
+
+        // Started with arguments, the updater checks against its built-in key, so neither a dev
+        // signature nor one by another key passes on a matching hash.
+        foreach (var (algorithm, value) in new[] { ("dev", "ZGV2"), ("RSA-SHA256", options.ManifestSignatureBase64!) })
+        {
+            Assert.Equal(LauncherUpdater.ApplyFailed, await LauncherUpdater.RunFromArgsAsync(
+            [
+                "--source", source, "--target", target, "--pid", int.MaxValue.ToString(), "--manifest", options.ManifestPath!,
+                "--manifest-sha256", options.ManifestSha256!, "--manifest-signature-algorithm", algorithm,
+                "--manifest-signature-key-id", "manifest-main", "--manifest-signature-base64", value
+            ]));
+            Assert.Equal("old a", Read(target, "a.dll"));
+        }
     }
 
     [Fact]
     public async Task Updater_needs_an_unstaged_optional_file_to_match_already()
     {
-        var (_, target, args) = Stage([Entry("a.dll", "new a"), Entry("readme.txt", "current", PatchFilePolicy.Optional)], new() { ["a.dll"] = "new a" });
+        var (_, target, options) = Stage([Entry("a.dll", "new a"), Entry("readme.txt", "current", PatchFilePolicy.Optional)], new() { ["a.dll"] = "new a" });
         Write(target, "a.dll", "old a");
         Write(target, "readme.txt", "outdated");
 
-        Assert.Equal(LauncherUpdater.ApplyFailed, await LauncherUpdater.RunFromArgsAsync(args));
+        Assert.Equal(LauncherUpdater.ApplyFailed, await new LauncherUpdater().RunAsync(options));
 
         Assert.Equal("old a", Read(target, "a.dll"));
     }

@@ -2,7 +2,8 @@
 // <releases>/<channel>/<version>/ holds one release's files, and an optional policies.json there
 // maps manifest paths to a PatchFilePolicy name. It holds no release signing key: the latest
 // pointer carries a "dev" signature (its value is the base64 SHA-256 of the served manifest text),
-// which only a verifier built with allowDevSignature, or the updater without a public key, accepts.
+// which only a verifier built with allowDevSignature accepts; the launcher's and the updater's
+// built-in release key refuse it.
 // Start: dotnet run --project stubs/PatchServer -- --releases <folder> --urls http://127.0.0.1:5080
 // Options: --urlLifetime <hh:mm:ss> (signed URL lifetime, 5 minutes by default).
 using System.Security.Cryptography;

@@ -298,7 +298,7 @@ public sealed class LauncherUpdater
                 options.ManifestSha256,
                 signature,
                 publicKeyPem,
-                requireSignature: false))
+                requireSignature: true))
         {
             throw new InvalidDataException("Launcher manifest signature verification failed.");
         }
@@ -314,7 +314,26 @@ public sealed class LauncherUpdater
 
     private static string? ResolveManifestPublicKeyPem(UpdaterRunOptions options)
     {
-        return options.ManifestRsaPublicKeyPem;
+        // The launcher's release key, compiled in as it is there; only a RunAsync caller can set
+        // another.
+        const string embeddedPublicKeyPem = """
+-----BEGIN PUBLIC KEY-----
+MIICIjANBgkqhkiG9w0BAQEFAAOCAg8AMIICCgKCAgEAo5+H949nJaxACAWdKeUQ
+HvnhbSiohYnCOaKAG/MIsBvlRkVZk4yJJfKz95nhTbEuBgo45Vqq+9C7colbr0Tr
+7jpyukEsr1Spas5WZz0wADp2m7i8m0x7SijURL+t7ZSohjdYuTUfo8CJuodBcUiG
+U10rF3U4LFfzIl+N87RzSrUE6GqNTgvPog3sf5OePZn3a/K0+uM5fmFpIv7n0p9i
+vfIfMaPG8sP6v1CK5TSnBFt2S0P8cLp/7C95C70GgW4dUU151lYZGuKNFqtZFoVF
+S7ezL7VOxw0/fGkfYXHSEqeJEqg5zywKB2+J9ddKHJakThStgLCL9aTLoDyccuzp
+S2n1zNU8EZ/6N6GpS0NQfVyTgmkndLZgnIBK0oGiKkoMSnvS3nsjQKtRi0H+ItEn
+C5+NeewDwgZUBgbipo0g0XZuXeS31bAehcFVnqz355iofsiKSFORQYf0zP8XUH84
+abbqr+WmUucqPASBdwL/lY0geW8+n1MQJa47LiYWSDeJCFBc9dPtfmX/uSKr9urB
+kuyICAceRU4quROxAHdMphW8dPzaDs8FLx8Ec9WhW5AIrDPYFVm29MTWmDVj4nrn
+1TFI/cpAYYHJfEhu5I8BAuAg2FRxffvGDJxn5ceDTgYcVicPmy4ZxYKe9rf64OVw
+hG+RxEHHaVDb5HLk/IJ0N5kCAwEAAQ==
+-----END PUBLIC KEY-----
+""";
+
+        return options.ManifestRsaPublicKeyPem ?? embeddedPublicKeyPem;
     }
 
     private static IReadOnlyDictionary<string, PatchFilePolicy> CreatePolicyMap(PatchManifest manifest)
