@@ -39,7 +39,7 @@ public sealed class LaunchService
             UseShellExecute = false
         };
 
-        Process.Start(startInfo);
+        using var process = Process.Start(startInfo);
         return true;
     }
 

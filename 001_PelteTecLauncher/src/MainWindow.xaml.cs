@@ -161,6 +161,7 @@ public partial class MainWindow : Window
         PathFolder.Text = normalized;
         _installPathConfigured = true;
         _isRelocating = false;
+        _playAvailable = false;
 
         if (persist)
         {
@@ -362,6 +363,7 @@ public partial class MainWindow : Window
         }
         catch
         {
+            LauncherUpdatePanel.Visibility = Visibility.Visible;
             LauncherUpdateStatusLabel.Content = "Launcher update check failed.";
             LauncherUpdateProgress.IsIndeterminate = false;
             LauncherUpdateProgress.Value = 0;
@@ -377,8 +379,8 @@ public partial class MainWindow : Window
     private void OnLauncherUpdateProgress(LauncherProgressUpdate progress)
     {
         // Matching is on status text, case-insensitive. The check and up-to-date messages keep the
-        // panel hidden, so it appears only for real update work. Renaming those messages in the
-        // service would show the panel on every start.
+        // panel hidden, so it appears only for real update work or a failed check. Renaming those
+        // messages in the service would show the panel on every start.
         if (progress.Status.StartsWith("Checking launcher update", StringComparison.OrdinalIgnoreCase) ||
             progress.Status.StartsWith("Launcher is up to date", StringComparison.OrdinalIgnoreCase))
         {
