@@ -435,8 +435,8 @@ public partial class MainWindow : Window
 
     private void UpdateProgressBars(double fileValue, double totalValue)
     {
-        ApplyClip(Progress1, Math.Clamp(fileValue, 0, 1));
-        ApplyClip(Progress2, Math.Clamp(totalValue, 0, 1));
+        ApplyClip(FileProgressImage, Math.Clamp(fileValue, 0, 1));
+        ApplyClip(TotalProgressImage, Math.Clamp(totalValue, 0, 1));
     }
 
     /// <summary>
