@@ -133,7 +133,7 @@ public sealed class LauncherBootstrapper
         // Playing needs both a readable cached manifest and the client executable. '/' is
         // converted to the platform separator first.
         return TryLoadCachedManifest(settings.InstallRoot, out _) is not null &&
-               File.Exists(Path.GetFullPath(Path.Combine(settings.InstallRoot, "ClassicUO/ClassicUO.exe".Replace('/', Path.DirectorySeparatorChar))));
+               File.Exists(Path.GetFullPath(Path.Combine(settings.InstallRoot, LaunchService.ClassicUoExecutablePath.Replace('/', Path.DirectorySeparatorChar))));
     }
 
     private async Task<LauncherPatchResult> PatchAsync(
