@@ -63,8 +63,7 @@ public static class LauncherUserStateStore
         ArgumentException.ThrowIfNullOrWhiteSpace(installRoot);
         ArgumentException.ThrowIfNullOrWhiteSpace(statePath);
 
-        var path = statePath;
-        var directory = Path.GetDirectoryName(path);
+        var directory = Path.GetDirectoryName(statePath);
         if (!string.IsNullOrWhiteSpace(directory))
         {
             Directory.CreateDirectory(directory);
@@ -75,7 +74,7 @@ public static class LauncherUserStateStore
             InstallRoot = installRoot
         };
         var json = JsonSerializer.Serialize(state, _json);
-        File.WriteAllText(path, json);
+        File.WriteAllText(statePath, json);
     }
 
     private sealed class LauncherUserState

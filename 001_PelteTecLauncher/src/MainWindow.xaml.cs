@@ -90,8 +90,7 @@ public partial class MainWindow : Window
         catch
         {
             _installPathConfigured = false;
-            var fallback = NormalizeInstallPath(_session.Settings.InstallRoot);
-            PathFolder.Text = fallback;
+            PathFolder.Text = NormalizeInstallPath(_session.Settings.InstallRoot);
             StatusLabel.Content = "Installation folder cannot be used. Choose another folder.";
         }
 
@@ -415,9 +414,8 @@ public partial class MainWindow : Window
 
         PathBrowse.IsEnabled = !busy && (!_installPathConfigured || _isRelocating);
         PathBrowse.Opacity = PathBrowse.IsEnabled ? 0.75 : 0.35;
-        var okEnabled = !busy && (!_installPathConfigured || _isRelocating);
-        PathOK.IsEnabled = okEnabled;
-        PathOK.Opacity = okEnabled ? 0.75 : 0.35;
+        PathOK.IsEnabled = !busy && (!_installPathConfigured || _isRelocating);
+        PathOK.Opacity = PathOK.IsEnabled ? 0.75 : 0.35;
 
         RelocateLabel.IsEnabled = !busy && _installPathConfigured && !_isRelocating;
         RelocateLabel.Opacity = RelocateLabel.IsEnabled ? 0.75 : 0.35;
